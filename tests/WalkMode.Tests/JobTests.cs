@@ -53,7 +53,7 @@ namespace WalkMode.Tests
 
         /// <summary>
         /// Runs WalkMode while the device stand-in moves the mouse dx pixels right, holds W for half
-        /// a second and presses Escape; gives how far the camera went forward and how far it turned.
+        /// a second and presses Escape; gives how far the camera went forward and how far it turned right.
         /// </summary>
         static (double forward, double degrees) Walk(int dx)
         {
@@ -77,7 +77,7 @@ namespace WalkMode.Tests
             input.Join();
             Vector3d moved = vp.CameraLocation - start, facing = vp.CameraDirection;
             return (moved.X * facing.X + moved.Y * facing.Y + moved.Z * facing.Z,
-                Vector3d.VectorAngle(direction, facing) * 180.0 / Math.PI);
+                Math.Sign(direction.Y * facing.X - direction.X * facing.Y) * Vector3d.VectorAngle(direction, facing) * 180.0 / Math.PI);
         }
 
         [Fact]
