@@ -187,6 +187,7 @@ namespace WalkMode
                 return Rhino.Commands.Result.Success;
             }
 
+            FrameRecorder.Tag = runTag;
             new Thread(() =>
             {
                 timeBeginPeriod(1);
@@ -246,6 +247,7 @@ namespace WalkMode
             {
                 // Runs even if Walk mode throws, so the recorder never stays on and block the next
                 // run.
+                FrameRecorder.Tag = "native";
                 FrameRecorder.Stop()?.Report(runTag);
             }
             return Rhino.Commands.Result.Success;

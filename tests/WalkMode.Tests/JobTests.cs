@@ -41,12 +41,14 @@ namespace WalkMode.Tests
         static void Send(Input input) { SendInput(1, new[] { input }, Marshal.SizeOf<Input>()); }
         static void Key(ushort vk, bool up) { Send(new Input { Type = 1, Vk = vk, KeyFlags = up ? 2u : 0u }); }
 
-        static string Run(string script)
+        static string Run(string script) { return Capture(() => RhinoApp.RunScript(script, true)); }
+
+        static string Capture(Action action)
         {
             var output = new StringWriter();
             TextWriter saved = Console.Out;
             Console.SetOut(output);
-            try { RhinoApp.RunScript(script, true); }
+            try { action(); }
             finally { Console.SetOut(saved); }
             return output.ToString();
         }
@@ -145,6 +147,56 @@ namespace WalkMode.Tests
             Point cursor;
             GetCursorPos(out cursor);
             Assert.Equal(new Point(500, 300), cursor);
+        }
+
+        [Fact]
+        public void WalkBenchRobot_Native_drags_the_view_round_and_reports_from_the_UI_thread()
+        {
+            Vector3d direction = View.ActiveViewport.CameraDirection;
+            Assert.Contains("hands off", Run("WalkBenchRobot Native"));
+            string report = "";
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!report.Contains("robot:") && clock.ElapsedMilliseconds < 10000)
+            {
+                report += Capture(RhinoApp.Wait);
+                Thread.Sleep(1);
+            }
+            Assert.Contains("── robot-native ──", report);
+            Assert.Contains("robot: start lag", report);
+            // 1200 pixels at 0.25 degree a pixel: 300 degrees right, 60 short of a full turn.
+            Assert.InRange(Vector3d.VectorAngle(direction, View.ActiveViewport.CameraDirection) * 180.0 / Math.PI, 50, 61);
+        }
+
+        [Fact]
+        public void WalkBenchRobot_Walk_turns_the_walk_and_reports_it_under_its_own_tag()
+        {
+            WalkGetter.UseRawInput = WalkGetter.UseMouseNav = false;
+            Vector3d direction = View.ActiveViewport.CameraDirection;
+            string report = Run("WalkBenchRobot Walk");
+            Assert.Contains("── robot-walk ──", report);
+            Assert.DoesNotContain("── native ──", report);
+            Assert.Contains("robot: start lag", report);
+            // 1200 pixels at 0.1 degree a pixel.
+            Assert.InRange(Vector3d.VectorAngle(direction, View.ActiveViewport.CameraDirection) * 180.0 / Math.PI, 110, 121);
+        }
+
+        [Fact]
+        public void WalkBenchRobot_Forward_walks_about_four_metres_without_turning()
+        {
+            WalkGetter.UseRawInput = WalkGetter.UseMouseNav = false;
+            RhinoViewport vp = View.ActiveViewport;
+            Point3d start = vp.CameraLocation;
+            Vector3d direction = vp.CameraDirection;
+            string report = Run("WalkBenchRobot Forward");
+            Assert.Contains("── robot-forward ──", report);
+            Assert.Contains("robot: start lag", report);
+            // The stand-in's view redraws in no time, so its CSV holds about a million frames.
+            File.Delete(Regex.Match(report, @"written to (\S+)").Groups[1].Value);
+            Vector3d moved = vp.CameraLocation - start;
+            direction.Unitize();
+            // 1.4 m/s for the 3 s that W is held.
+            Assert.InRange(moved.X * direction.X + moved.Y * direction.Y + moved.Z * direction.Z, 3900, 4500);
+            Assert.True(Vector3d.VectorAngle(direction, vp.CameraDirection) < 1e-9);
         }
     }
 }
