@@ -222,16 +222,16 @@ namespace WalkMode
             // impossible changes.
             foreach (var group in frames.GroupBy(delegate(Frame f) { return f.ViewportId; }))
             {
-                List<Frame> f2 = group.OrderBy(delegate(Frame f) { return f.StartMs; }).ToList();
-                for (int i = 0; i < f2.Count; i++)
+                List<Frame> ordered = group.OrderBy(delegate(Frame f) { return f.StartMs; }).ToList();
+                for (int i = 0; i < ordered.Count; i++)
                 {
-                    cost.Add(f2[i].EndMs - f2[i].StartMs);
-                    if (f2[i].Dynamic) dynCount++;
+                    cost.Add(ordered[i].EndMs - ordered[i].StartMs);
+                    if (ordered[i].Dynamic) dynCount++;
                     if (i == 0) continue;
 
                     // Intervals are measured start to start, so they cover the whole redraw
                     // period, not only drawing.
-                    double dt = f2[i].StartMs - f2[i - 1].StartMs;
+                    double dt = ordered[i].StartMs - ordered[i - 1].StartMs;
 
                     // Gaps straddle pauses between runs, not the motion; what
                     // the view does inside one run is what matters here.
@@ -240,21 +240,21 @@ namespace WalkMode
                     gaps.Add(dt);
                     // VectorAngle is in radians; converted here to degrees. A zero-length
                     // direction can yield NaN, which is treated below as no turn.
-                    double deg = Vector3d.VectorAngle(f2[i - 1].CamDir, f2[i].CamDir) * 180.0 / Math.PI;
-                    double mm = f2[i - 1].CamPos.DistanceTo(f2[i].CamPos);
-                    step.Add(mm);
+                    double deg = Vector3d.VectorAngle(ordered[i - 1].CamDir, ordered[i].CamDir) * 180.0 / Math.PI;
+                    double distance = ordered[i - 1].CamPos.DistanceTo(ordered[i].CamPos);
+                    step.Add(distance);
 
                     // A camera direction change below 1e-4 of a degree and a
                     // movement of less than 1e-9 units are floating-point
                     // differences, so such a pair counts as the camera holding
                     // still.
                     if (double.IsNaN(deg)) deg = 0.0;
-                    if (deg > 1e-4 || mm > 1e-9)
+                    if (deg > 1e-4 || distance > 1e-9)
                     {
                         // Turn rate in degrees per second. A 1.5 degree change over a 16 ms
                         // interval gives 1.5 / 0.016 = 93.75 deg/s.
                         turn.Add(deg / (dt / 1000.0));
-                        moving.Add((f2[i], deg / (dt / 1000.0)));
+                        moving.Add((ordered[i], deg / (dt / 1000.0)));
                     }
                     else
                         idleFrames++;
@@ -317,14 +317,14 @@ namespace WalkMode
             // Rates under a tenth of the median are dropped so near-still frames do not dominate
             // the jitter. Jitter is the frame-to-frame change in rate as a percentage of the
             // median: rates 90 and 100 against a median of 100 give 10%.
-            List<double> alt = turn.Where(delegate(double r) { return r > 0.1 * typical; }).ToList();
+            List<double> rates = turn.Where(delegate(double r) { return r > 0.1 * typical; }).ToList();
             // Needs at least three remaining rates for two deltas, and a non-zero median to divide
             // by.
-            if (alt.Count > 2 && typical > 1e-6)
+            if (rates.Count > 2 && typical > 1e-6)
             {
                 var deltas = new List<double>();
-                for (int i = 1; i < alt.Count; i++)
-                    deltas.Add(Math.Abs(alt[i] - alt[i - 1]));
+                for (int i = 1; i < rates.Count; i++)
+                    deltas.Add(Math.Abs(rates[i] - rates[i - 1]));
                 RhinoApp.WriteLine(
                     $"  turn rate p50 {typical:F1} deg/s   motion jitter p50={100.0 * Pct(deltas, 50) / typical:F0}%  p95={100.0 * Pct(deltas, 95) / typical:F0}%");
             }
@@ -354,7 +354,7 @@ namespace WalkMode
             double startLag = frames[0].f.EndMs - start;
 
             // Negative when the last moving frame ended before MarkRobotEnd.
-            double lastMs = frames[frames.Count - 1].f.EndMs - end;
+            double stopLag = frames[frames.Count - 1].f.EndMs - end;
 
             // The first 300 ms and anything after the robot stopped are left
             // out of the turn-rate variation.
@@ -372,7 +372,7 @@ namespace WalkMode
             }
 
             RhinoApp.WriteLine(
-                $"  robot: start lag {startLag:F1} ms   stop lag {lastMs:F1} ms   turn-rate variation {variation}");
+                $"  robot: start lag {startLag:F1} ms   stop lag {stopLag:F1} ms   turn-rate variation {variation}");
         }
 
         static double Pct(List<double> values, double p)

@@ -112,17 +112,17 @@ namespace WalkMode
                 return Rhino.Commands.Result.Cancel;
             }
 
-            var mode0 = new GetOption();
-            mode0.SetCommandPrompt("Scripted input test");
-            var optNative      = mode0.AddOption("Native");
-            var optWalk        = mode0.AddOption("Walk");
-            var optWalkMove    = mode0.AddOption("WalkMove");
-            var optForward     = mode0.AddOption("Forward");
-            var optBackward    = mode0.AddOption("Backward");
-            var optLeft        = mode0.AddOption("Left");
-            var optRight       = mode0.AddOption("Right");
-            if (mode0.Get() != GetResult.Option) return Rhino.Commands.Result.Cancel;
-            var sel = mode0.OptionIndex();
+            var go = new GetOption();
+            go.SetCommandPrompt("Scripted input test");
+            var optNative      = go.AddOption("Native");
+            var optWalk        = go.AddOption("Walk");
+            var optWalkMove    = go.AddOption("WalkMove");
+            var optForward     = go.AddOption("Forward");
+            var optBackward    = go.AddOption("Backward");
+            var optLeft        = go.AddOption("Left");
+            var optRight       = go.AddOption("Right");
+            if (go.Get() != GetResult.Option) return Rhino.Commands.Result.Cancel;
+            var sel = go.OptionIndex();
             bool scripted  = sel != optNative;
             bool moveOnly  = sel == optForward || sel == optBackward || sel == optLeft || sel == optRight;
             // W is the default, so Walk and WalkMove both move forward when a key is held.
