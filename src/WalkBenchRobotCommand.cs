@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
-using WalkMode;
 
 namespace WalkMode
 {
