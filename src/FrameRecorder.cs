@@ -521,7 +521,7 @@ namespace WalkMode
             try
             {
                 FrameRecorder.Tag = "native-speedtest";
-                // Pi/120 per frame over 240 frames is two full turns.
+                // Pi/120 per frame over 240 frames is one full turn.
                 view.SpeedTest(Frames, true, 0, Math.PI / 120.0);
                 // The view and target are restored after each workload so every workload starts
                 // from the same camera.
